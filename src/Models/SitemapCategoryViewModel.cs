@@ -1,0 +1,7 @@
+namespace Solroren.SitemapXml.Models;
+
+public class SitemapCategoryViewModel
+{
+    public bool Active { get; set; } = false;
+    public List<SitemapItem> Items { get; set; } = new();
+}

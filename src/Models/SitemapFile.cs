@@ -1,0 +1,6 @@
+namespace Solroren.SitemapXml.Models;
+
+public class SitemapFile
+{
+    public string Location { get; set; } = string.Empty;
+}
