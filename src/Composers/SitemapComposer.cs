@@ -8,6 +8,7 @@ using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.DependencyInjection;
 using Umbraco.Cms.Core.Notifications;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Web.Common.ApplicationBuilder;
 using Umbraco.Cms.Web.Common.Routing;
@@ -27,6 +28,8 @@ public class SitemapComposer : IComposer
             return;
         }
         
+        builder.Services.AddScoped<ISolrorenContentService, SolrorenContentService>();
+        builder.Services.AddSingleton<ISolrorenCacheService, SolrorenCacheService>();
         builder.AddNotificationHandler<ContentPublishedNotification, SitemapPublishedNotification>();
 
         /*
