@@ -120,9 +120,9 @@ public class SitemapXmlController : UmbracoPageController, IVirtualPageControlle
         }
         
         // Process any children
-        if (node.Children != null && node.Children.Any())
+        if (node.Children() != null && node.Children().Any())
         {
-            foreach (var child in node.Children)
+            foreach (var child in node.Children())
             {
                 sitemapItems.AddRange(ProcessSitemapUrls(child, requestedCategory));
             }
