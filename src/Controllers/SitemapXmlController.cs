@@ -168,8 +168,8 @@ public class SitemapXmlController : UmbracoPageController, IVirtualPageControlle
         {
             Location = node.Url(mode: UrlMode.Absolute),
             LastModified = node.UpdateDate.ToString("yyyy-MM-dd"),
-            Priority = node.Value<string>("sitemapPriority", defaultValue: "0.5"),
-            ChangeFrequency = node.Value<string>("sitemapFrequency", defaultValue: "daily")
+            Priority = node.Value<string>("sitemapPriority", fallback: Fallback.ToDefaultValue, defaultValue: "0.5"),
+            ChangeFrequency = node.Value<string>("sitemapFrequency", fallback: Fallback.ToDefaultValue, defaultValue: "daily")
         };
 
         return sitemapItem;
