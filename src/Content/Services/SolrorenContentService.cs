@@ -17,5 +17,5 @@ public class SolrorenContentService : ISolrorenContentService
         => _publishedContentQuery.ContentAtRoot().FirstOrDefault() as T;
 
     public T? GetHome<T>() where T : class, IPublishedContent
-        => GetSite<IPublishedContent>()?.Children(x => x.ContentType.Alias == "home")?.FirstOrDefault() as T;
+        => GetSite<IPublishedContent>()?.FirstChild(x => x.ContentType.Alias == "home") as T;
 }
